@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace SelbeVel.Self.Views;
+
+public partial class ErrorView : UserControl
+{
+    public ErrorView()
+    {
+        InitializeComponent(true);
+    }
+}
