@@ -3,6 +3,9 @@ using System.Text.Json;
 
 namespace SelbeVel.Core;
 
+/// <summary>Состояние пункта: 0 пройден, 1 не проверен или отключён, 2 проблема.</summary>
+public enum CheckStatus { Ok, Warn, Bad }
+
 /// <summary>
 /// One requirement of the flow.
 /// <c>Ok=true</c> passed, <c>Ok=false</c> short with a reason, <c>Ok=null</c> unknown/not verified.
@@ -27,6 +30,9 @@ public sealed record CheckItem(
 
     /// <summary>0 — passed, 1 — check disabled or not verified, 2 — problem.</summary>
     public int Level => Skipped ? 1 : Ok == null ? 1 : Ok == true ? 0 : 2;
+
+    /// <summary>Состояние для показа по <see cref="Level"/>.</summary>
+    public CheckStatus Status => (CheckStatus)Level;
 
     /// <summary>Marks the item as skipped («проверка отключена (не рекомендуется)»).</summary>
     public CheckItem Skip() => this with { Skipped = true };

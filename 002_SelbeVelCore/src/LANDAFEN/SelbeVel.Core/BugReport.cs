@@ -82,7 +82,7 @@ public static class BugReport
     public static async Task<string> SendAsync(byte[] zip, string token,
                                                CancellationToken ct = default)
     {
-        using var req = new HttpRequestMessage(HttpMethod.Post, Url) { Content = new ByteArrayContent(zip) };
+        using var req = new HttpRequestMessage(HttpMethod.Post, AgentConfig.Load().ReportUrl) { Content = new ByteArrayContent(zip) };
         req.Content.Headers.ContentType = new MediaTypeHeaderValue("application/zip");
         req.Headers.Add("X-SelbeVel-Token", token);
 

@@ -17,7 +17,7 @@ public interface ICarAccess
     /// <summary>Читает сводку машины через шлюз.</summary>
     JsonObject ReadInfo(string gatewayIp, IReadOnlyList<VoltageDid> voltageDids);
     /// <summary>Проверка связи со шлюзом за заданное время: удачные и неудачные попытки.</summary>
-    (int Ok, int Error) LinkStability(string gatewayIp, double seconds);
+    (int Ok, int Sent) LinkStability(string gatewayIp, double seconds);
 
     public CodingBackup ReadCoding(string gatewayIp, string vin, JsonArray svk, byte ecu = 99,
         Action<int, int>? progress = null)
