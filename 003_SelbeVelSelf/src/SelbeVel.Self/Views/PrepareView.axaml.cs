@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace SelbeVel.Self.Views;
+
+public partial class PrepareView : UserControl
+{
+    public PrepareView()
+    {
+        InitializeComponent();
+    }
+}
