@@ -1,0 +1,216 @@
+using System.IO.Compression;
+using System.Text.Json.Nodes;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using SelbeVel.Core;
+using SelbeVel.Self;
+using SelbeVel.Self.ViewModels;
+using SelbeVel.Self.Views;
+using SelbeVel.Ui;
+
+namespace SelbeVel.Tests;
+
+/// <summary>Программа SelbeVel: окно на настоящей модели и контроллере, как их собирает App.</summary>
+public class SelfTests
+{
+    /// <summary>Как App.OpenMain.</summary>
+    internal static (SelfViewModel Vm, MainWindow W) Open()
+    {
+        var vm = new SelfViewModel();
+        var c = new SelfController(vm);
+        var w = new MainWindow { DataContext = vm };
+        c.Attach(w);
+        c.Start();
+        w.Show();
+        Dispatcher.UIThread.RunJobs();
+        return (vm, w);
+    }
+
+    private static IEnumerable<string> Texts(Visual root) =>
+        root.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text ?? "");
+
+    [AvaloniaFact]
+    public void Welcome_Terms_TicksUnlockAfterScrollingToTheEnd_NextNeedsAllThree()
+    {
+        Lang.Set("ru");
+        var (vm, w) = Open();
+        Assert.Equal((Updater.VersionText, true), (vm.Version, vm.Demo));
+        Assert.Contains("Магазин приложений для BMW", Texts(w));
+        vm.NextCommand.Execute(null);
+        Assert.Equal(SelfStep.Terms, vm.Step);
+        Dispatcher.UIThread.RunJobs();
+        var terms = w.GetVisualDescendants().OfType<TermsView>().Single();
+        var ticks = terms.GetVisualDescendants().OfType<CheckBox>().ToList();
+        Assert.Equal(3, ticks.Count);
+        Assert.False(vm.TermsReadToEnd);
+        Assert.All(ticks, t => Assert.False(t.IsEffectivelyEnabled));
+
+        var scroll = terms.FindControl<ScrollViewer>("Scroll")!;
+        scroll.Offset = new Vector(0, scroll.Extent.Height);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(vm.TermsReadToEnd);
+        Assert.All(ticks, t => Assert.True(t.IsEffectivelyEnabled));
+        ticks[0].IsChecked = true;
+        ticks[1].IsChecked = true;
+        Assert.False(vm.CanNext);
+        ticks[2].IsChecked = true;
+        Assert.True(vm.CanNext);
+        vm.NextCommand.Execute(null);
+        Assert.Equal(SelfStep.Key, vm.Step);
+        vm.BackCommand.Execute(null);
+        Assert.Equal(SelfStep.Terms, vm.Step);
+    }
+
+    [AvaloniaFact]
+    public async Task Key_MalformedKeepsNextOff_LicenceServerRefusal_AndOffline()
+    {
+        Lang.Set("en");
+        using var licence = new Stub("servers.py", "license");
+        Stub.Settings(new JsonObject { ["license_url"] = $"http://127.0.0.1:{licence.Port}/api/license" });
+        var (vm, w) = Open();
+        vm.Step = SelfStep.Key;
+        vm.KeyText = "RW-1234";
+        Assert.False(vm.CanNext);
+        vm.KeyText = "rw abcd efgh jk23";
+        Assert.True(vm.CanNext);
+        vm.NextCommand.Execute(null);
+        await Stub.Until(() => vm.HasKeyError);
+        Assert.Equal(SelfStep.Key, vm.Step);
+        Assert.Contains("does not exist", vm.KeyError);
+        Assert.Contains(vm.KeyError, Texts(w));
+
+        vm.KeyText = "RW-ABCD-EFGH-JK24";
+        Assert.False(vm.HasKeyError);
+        licence.Dispose();
+        vm.NextCommand.Execute(null);
+        await Stub.Until(() => vm.HasKeyError);
+        Assert.Contains("No connection", vm.KeyError);
+        Assert.Equal(SelfStep.Key, vm.Step);
+        File.Delete(Path.Combine(Paths.UserDir(), "agent.json"));
+    }
+
+    [AvaloniaFact]
+    public void Prepare_ChargerTicksClearEachOther_AndGateNext()
+    {
+        Lang.Set("ru");
+        var (vm, w) = Open();
+        vm.Step = SelfStep.Prepare;
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(4, w.GetVisualDescendants().OfType<PrepareView>().Single().GetVisualDescendants().OfType<CheckBox>().Count());
+        vm.IgnitionOn = vm.CableConnected = true;
+        Assert.False(vm.CanNext);
+        vm.ChargerConnected = true;
+        Assert.True(vm.CanNext);
+        vm.NoChargerAccepted = true;
+        Assert.False(vm.ChargerConnected);
+        Assert.True(vm.CanNext);
+        vm.ChargerConnected = true;
+        Assert.False(vm.NoChargerAccepted);
+        vm.LaptopOk = false;
+        Assert.False(vm.CanNext);
+        vm.BackCommand.Execute(null);
+        Assert.Equal(SelfStep.Key, vm.Step);
+    }
+
+    [AvaloniaFact]
+    public async Task ErrorScreen_ShowsTheError_ReportButtonOpensSupport()
+    {
+        Lang.Set("ru");
+        var (vm, w) = Open();
+        vm.ShowError("Установка остановлена", "ГУ не ответило", "Шаг 5 из 8", keepConnected: true);
+        Dispatcher.UIThread.RunJobs();
+        var view = w.GetVisualDescendants().OfType<ErrorView>().Single();
+        var texts = Texts(view).ToList();
+        Assert.Contains("Установка остановлена", texts);
+        Assert.Contains("Шаг 5 из 8", texts);
+        Assert.Contains(texts, t => t.StartsWith("Не отключайте кабель"));
+        view.GetVisualDescendants().OfType<Button>().Single().Command!.Execute(null);
+        await Stub.Until(() => w.OwnedWindows.OfType<SupportWindow>().Any());
+        Assert.True(vm.ShowFinish);
+        vm.FinishCommand.Execute(null);
+        Assert.False(w.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public void Done_Wifi_Finish()
+    {
+        var (vm, w) = Open();
+        vm.Step = SelfStep.Done;
+        Dispatcher.UIThread.RunJobs();
+        w.GetVisualDescendants().OfType<DoneView>().Single().GetVisualDescendants().OfType<Button>().Single().Command!.Execute(null);
+        Assert.Equal(SelfStep.Wifi, vm.Step);
+        vm.FinishCommand.Execute(null);
+        Assert.False(w.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public void LanguageSwitch_RebuildsTheWindow_EveryTextChanges()
+    {
+        Lang.Set("ru");
+        var opened = new List<MainWindow>();
+        using var watch = Window.WindowOpenedEvent.AddClassHandler<MainWindow>((m, _) => opened.Add(m));
+        try
+        {
+            var (vm, w) = Open();
+            vm.Step = SelfStep.Terms;
+            Assert.Contains("Поддержка", Texts(w));
+            vm.LanguageCommand.Execute("de");
+            Dispatcher.UIThread.RunJobs();
+            Assert.False(w.IsVisible);
+            Assert.Equal("de", Lang.Saved(App.ProgramId));
+            var now = opened.Last();
+            Assert.NotSame(w, now);
+            Assert.Same(vm, now.DataContext);
+            var texts = Texts(now).ToList();
+            Assert.Contains("Bedingungen und Risiken", texts);
+            Assert.Contains("Schritt 1 von 5", texts);
+            Assert.DoesNotContain("Поддержка", texts);
+        }
+        finally
+        {
+            Lang.Save(App.ProgramId, "ru");
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Support_ShortTextRefused_SentShowsNumber_ServerDownSavesTheZip()
+    {
+        Lang.Set("en");
+        var dir = Stub.TempDir();
+        using var reports = new Stub("servers.py", "report", "--dir", dir);
+        Stub.Settings(new JsonObject { ["report_url"] = $"http://127.0.0.1:{reports.Port}/api/report" });
+        var w = new SupportWindow(App.ProgramId, "1.0.0", () => new JsonObject { ["step"] = "Error" }, "token");
+        w.Show();
+        var problem = w.FindControl<TextBox>("Problem")!;
+        var send = w.FindControl<Button>("Send")!;
+        var status = w.FindControl<TextBlock>("Status")!;
+        problem.Text = "x";
+        send.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Contains("a few words", status.Text);
+        Assert.Empty(Directory.GetFiles(dir));
+
+        problem.Text = "The install stopped at step 5";
+        send.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Stub.Until(() => status.Text!.StartsWith("Sent"));
+        Assert.Contains("number 1.", status.Text);
+        Assert.Equal("Done", send.Content);
+        using (var zip = ZipFile.OpenRead(Path.Combine(dir, "1.zip")))
+            Assert.NotNull(zip.GetEntry("report.json"));
+
+        reports.Dispose();
+        var again = new SupportWindow(App.ProgramId, "1.0.0", () => null, "token");
+        again.Show();
+        again.FindControl<TextBox>("Problem")!.Text = "Second report";
+        again.FindControl<Button>("Send")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var st = again.FindControl<TextBlock>("Status")!;
+        await Stub.Until(() => st.Text!.StartsWith("Could not send"));
+        var saved = st.Text!.Split("saved as ")[1].Split("; please")[0];
+        Assert.True(File.Exists(saved));
+        File.Delete(Path.Combine(Paths.UserDir(), "agent.json"));
+    }
+}

@@ -1,0 +1,56 @@
+using System.Diagnostics;
+using System.Text.Json.Nodes;
+using Avalonia.Threading;
+using SelbeVel.Core;
+
+namespace SelbeVel.Tests;
+
+/// <summary>Заглушка из stubs/, запущенная тестом на 127.0.0.1; порт она называет первой строкой.</summary>
+public sealed class Stub : IDisposable
+{
+    public static readonly string Root = FindRoot();
+    private readonly Process _p;
+    public int Port { get; }
+
+    public Stub(string script, params string[] args)
+    {
+        var si = new ProcessStartInfo("python3") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        si.ArgumentList.Add(Path.Combine(Root, "stubs", script));
+        foreach (var a in args) si.ArgumentList.Add(a);
+        _p = Process.Start(si)!;
+        _p.ErrorDataReceived += (_, _) => { };
+        _p.BeginErrorReadLine();
+        var first = _p.StandardOutput.ReadLine() ?? throw new InvalidOperationException(script + " не запустился");
+        Port = int.Parse(first.Split(' ')[1]);
+    }
+
+    public void Dispose()
+    {
+        try { _p.Kill(true); _p.WaitForExit(); } catch (InvalidOperationException) { }
+        _p.Dispose();
+    }
+
+    private static string FindRoot()
+    {
+        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
+            if (File.Exists(Path.Combine(d.FullName, "SelbeVel.sln"))) return d.FullName;
+        throw new DirectoryNotFoundException("SelbeVel.sln");
+    }
+
+    /// <summary>Пользовательский agent.json прогона: только названные ключи.</summary>
+    public static void Settings(JsonObject o) => File.WriteAllText(Path.Combine(Paths.UserDir(), "agent.json"), o.ToJsonString());
+
+    public static string TempDir() => Directory.CreateTempSubdirectory("selbevel-").FullName;
+
+    /// <summary>Ждёт условия, прокручивая очередь окна.</summary>
+    public static async Task Until(Func<bool> ok, double seconds = 20)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!ok())
+        {
+            if (DateTime.UtcNow > end) throw new TimeoutException("условие не выполнилось");
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
+    }
+}
