@@ -68,8 +68,10 @@ public sealed class EnetClient : IDisposable
     public void Connect()
     {
         _tcp = new TcpClient();
-        if (!_tcp.ConnectAsync(_host, _port).Wait(TimeSpan.FromSeconds(5)))
+        var connecting = _tcp.ConnectAsync(_host, _port);
+        if (!((IAsyncResult)connecting).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(5)))
             throw new SocketException((int)SocketError.TimedOut);
+        connecting.GetAwaiter().GetResult();
         _stream = _tcp.GetStream();
     }
 
