@@ -161,7 +161,7 @@ public class CoreTests
     public void OptionNames_AndPassport()
     {
         var names = OptionNames.Load();
-        Assert.Equal("BMW 5 серии (G30)", names.Series("g30"));
+        Assert.Equal("BMW 5 (G30)", names.Series("g30"));
         Assert.Equal("", names.Option("ZZZ"));
         Assert.Equal("", OptionNames.Load("/nonexistent.json").Series("G30"));
         var p = new VehiclePassport { Series = "G020", BuildDate = "0321" };

@@ -214,3 +214,42 @@ public class SelfTests
         File.Delete(Path.Combine(Paths.UserDir(), "agent.json"));
     }
 }
+
+/// <summary>За проверкой лицензии: тест ставит шаг «Подготовка» сам, машина — стенд.</summary>
+public class SelfCarTests
+{
+    [AvaloniaFact]
+    public async Task Bind_FindsTheStandInCar_FillsItsSummary_LicenceServerRefusesTheBinding()
+    {
+        Lang.Set("en");
+        using var car = CarTests.StartCar();
+        using var licence = new Stub("servers.py", "license");
+        var settings = JsonNode.Parse(File.ReadAllText(Path.Combine(Paths.UserDir(), "agent.json")))!.AsObject();
+        settings["license_url"] = $"http://127.0.0.1:{licence.Port}/api/license";
+        Stub.Settings(settings);
+        try
+        {
+            var (vm, w) = SelfTests.Open();
+            vm.KeyText = "RW-ABCD-EFGH-JK23";
+            vm.Step = SelfStep.Prepare;
+            vm.IgnitionOn = vm.ChargerConnected = vm.CableConnected = true;
+            vm.NextCommand.Execute(null);
+            Assert.Equal(SelfStep.Bind, vm.Step);
+            Assert.False(vm.HasCar);
+            await Stub.Until(() => vm.HasCar);
+            Assert.Equal(CarTests.Vin, vm.Vin);
+            Assert.Equal("BMW 3 (G20)", vm.CarTitle);
+            Assert.Equal("Head unit MGU id7", vm.HuText);
+            Assert.Contains("id7 found in the catalog", vm.VariantDetail);
+            Assert.Contains("ENET cable", vm.Message); // маршрут здесь не 169.254.x.x
+            Assert.False(vm.CanNext);
+            vm.BindUnderstood = true;
+            vm.NextCommand.Execute(null);
+            await Stub.Until(() => vm.Step == SelfStep.Error);
+            Assert.Equal("The key was not bound", vm.ErrorTitle);
+            Assert.True(vm.Demo);
+            Assert.Null(License.Load());
+        }
+        finally { File.Delete(Path.Combine(Paths.UserDir(), "agent.json")); }
+    }
+}
