@@ -9,7 +9,8 @@ TCP 6801: HSFZ diagnostic frames (tester F4): acknowledges each (0x0002), then a
   22 F190 VIN, 22 F101 SVK, 22 172A head-unit IP, 22 <voltage DID>, 22 3000-3FFF coding blocks
   (absent DIDs: 7F 22 31), 19 02 DTCs, 10 03 session, 27 01/02 security access with the key bundled
   with the program (data/security.key: HMAC-SHA256(key, seed) cut to the seed's length),
-  2E writes (after unlocking; "response pending" first), which change the car's coding in memory.
+  2E writes (after unlocking; "response pending" first), which change the car's coding in memory
+  (and, with --hu-dir, give the head-unit stand-in its coding back).
 Units that are not in car.json stay silent. Prints "port N" when it listens.
 """
 import argparse, hashlib, hmac, json, os, pathlib, socket, socketserver, struct, threading
@@ -18,6 +19,7 @@ HERE = pathlib.Path(__file__).resolve().parent
 KEY = bytes.fromhex((HERE.parent / '002_SelbeVelCore' / 'data' / 'security.key').read_text().strip())
 CLASSES = {'HWEL': 1, 'HWAP': 2, 'HWFR': 3, 'CAFD': 5, 'BTLD': 6, 'SWFL': 8, 'SWFF': 9}
 car = {}
+hu_dir = None
 lock = threading.Lock()
 
 
@@ -81,6 +83,8 @@ def answer(ecu, uds, conn):
             return bytes([0x7F, 0x2E, 0x31])
         with lock:
             unit['coding'][did] = uds[3:].hex().upper()
+        if ecu == '63' and hu_dir:
+            (hu_dir / 'coding-missing').unlink(missing_ok=True)  # 63 — это головное устройство
         return bytes([0x6E]) + uds[1:3]
     return bytes([0x7F, sid, 0x11])
 
@@ -132,7 +136,10 @@ def main():
     ap.add_argument('--host', default='127.0.0.1')
     ap.add_argument('--port', type=int, default=6801)
     ap.add_argument('--car', default=str(HERE / 'car.json'))
+    ap.add_argument('--hu-dir', help='state folder of the head-unit stand-in: coding unit 63 gives it its coding back')
     a = ap.parse_args()
+    global hu_dir
+    hu_dir = pathlib.Path(a.hu_dir) if a.hu_dir else None
     car.update(json.loads(pathlib.Path(a.car).read_text()))
     srv = Server((a.host, a.port), Diag)
     threading.Thread(target=discovery, args=(a.host,), daemon=True).start()

@@ -253,3 +253,85 @@ public class SelfCarTests
         finally { File.Delete(Path.Combine(Paths.UserDir(), "agent.json")); }
     }
 }
+
+/// <summary>Установка (шаг «Готово к установке» ставит тест) на стендах машины и ГУ.</summary>
+public sealed class InstallTests : IDisposable
+{
+    private readonly HeadUnitStand _hu = new(new JsonObject { ["discovery_addresses"] = new JsonArray("127.0.0.1") });
+    private readonly Stub _car;
+    private readonly string _vin = CarTests.Vin;
+
+    public InstallTests()
+    {
+        _car = new Stub("car.py", "--hu-dir", _hu.Dir);
+        File.Delete(Path.Combine(Paths.UserDir(), "agent_state.json"));
+    }
+
+    public void Dispose()
+    {
+        _car.Dispose();
+        _hu.Dispose();
+    }
+
+    /// <summary>Окно на шаге Bind с найденной машиной — за проверкой лицензии.</summary>
+    private static async Task<(SelfViewModel, MainWindow)> Ready()
+    {
+        var (vm, w) = SelfTests.Open();
+        vm.Step = SelfStep.Prepare;
+        vm.NextCommand.Execute(null);
+        await Stub.Until(() => vm.HasCar);
+        vm.Step = SelfStep.Ready;
+        return (vm, w);
+    }
+
+    [AvaloniaFact]
+    public async Task Install_AllEightSteps_PausePrompt_RestoreWhenCodingMissing_Done()
+    {
+        Lang.Set("en");
+        File.WriteAllText(Path.Combine(_hu.Dir, "coding-missing"), "");
+        var (vm, w) = await Ready();
+        vm.NextCommand.Execute(null);
+        Assert.Equal(SelfStep.Install, vm.Step);
+        await Stub.Until(() => vm.PauseVisible, 60);
+        Assert.True(vm.InstallSteps[1].Done);
+        Assert.True(vm.InstallSteps[2].Active);
+        Assert.Contains(vm.PauseLines, l => l.Contains("Digital Key"));
+        Assert.False(vm.PauseCanGo);
+        vm.PauseTicked = true;
+        vm.PauseGoCommand.Execute(null);
+        await Stub.Until(() => vm.Step != SelfStep.Install, 90);
+        Assert.True(vm.Step == SelfStep.Done, vm.ErrorText);
+        Assert.All(vm.InstallSteps, s => Assert.True(s.Done));
+        Assert.True(vm.Flashed);
+        Assert.False(File.Exists(Path.Combine(_hu.Dir, "coding-missing"))); // восстановлено и поставлено повторно
+        Assert.Equal(100, vm.Progress);
+        Assert.Matches(@"^\d\d:\d\d$", vm.ElapsedText);
+        Assert.Equal("The car link is fine.", vm.LinkText);
+        var st = AgentState.Default();
+        Assert.True(st.Flashed(_vin));
+        Assert.False(st.DebugOpen(_vin));
+        Assert.NotNull(CodingBackup.LatestFor(_vin));
+    }
+
+    [AvaloniaFact]
+    public async Task Install_StopAtThePrompt_And_StoppedHeadUnit_EndOnTheErrorScreen()
+    {
+        Lang.Set("ru");
+        var (vm, _) = await Ready();
+        vm.NextCommand.Execute(null);
+        await Stub.Until(() => vm.PauseVisible, 60);
+        vm.PauseStopCommand.Execute(null);
+        await Stub.Until(() => vm.Step == SelfStep.Error);
+        Assert.Equal("Шаг 3 из 8: Подготовка головного устройства", vm.ErrorStep);
+        Assert.False(vm.ErrorKeepConnected);
+        Assert.False(AgentState.Default().Flashed(_vin));
+
+        AgentState.Default().SetFlashed(_vin); // уже готовилась: паузы нет
+        _hu.Hu.Dispose();
+        (vm, _) = await Ready();
+        vm.NextCommand.Execute(null);
+        await Stub.Until(() => vm.Step == SelfStep.Error, 60);
+        Assert.Equal("Установка остановлена", vm.ErrorTitle);
+        Assert.Equal("Шаг 2 из 8: Открываем сервисный доступ", vm.ErrorStep);
+    }
+}
