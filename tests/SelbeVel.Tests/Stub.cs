@@ -54,3 +54,28 @@ public sealed class Stub : IDisposable
         }
     }
 }
+
+/// <summary>Экран для настоящего окна программы: Xvfb на свободном номере.</summary>
+public sealed class Xvfb : IDisposable
+{
+    private readonly Process _p;
+    public string Display { get; }
+
+    private Xvfb(int n)
+    {
+        Display = ":" + n;
+        _p = Process.Start(new ProcessStartInfo("Xvfb", [Display, "-nolisten", "tcp", "-screen", "0", "1280x1024x24"])
+            { UseShellExecute = false, RedirectStandardError = true })!;
+        _p.ErrorDataReceived += (_, _) => { };
+        _p.BeginErrorReadLine();
+        for (int i = 0; i < 100 && !File.Exists("/tmp/.X11-unix/X" + n); i++) Thread.Sleep(50);
+    }
+
+    public static Xvfb Start() => new(Enumerable.Range(40, 50).First(n => !File.Exists("/tmp/.X11-unix/X" + n)));
+
+    public void Dispose()
+    {
+        try { _p.Kill(); _p.WaitForExit(); } catch (InvalidOperationException) { }
+        _p.Dispose();
+    }
+}
