@@ -137,6 +137,26 @@ public class SelfTests
     }
 
     [AvaloniaFact]
+    public async Task LogButton_OpensTheCurrentLogWithTheSystemViewer()
+    {
+        var bin = Stub.TempDir();
+        var got = Path.Combine(bin, "opened.txt");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > {got}\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), (UnixFileMode)0b111_101_101);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            var log = Log.Open(App.ProgramId);
+            var (vm, _) = Open();
+            vm.LogCommand.Execute(null);
+            await Stub.Until(() => File.Exists(got));
+            Assert.Equal(log, File.ReadAllText(got).Trim());
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
+
+    [AvaloniaFact]
     public void Done_Wifi_Finish()
     {
         var (vm, w) = Open();
