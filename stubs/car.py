@@ -120,10 +120,7 @@ class Server(socketserver.ThreadingTCPServer):
     daemon_threads = True
 
 
-def discovery(host):
-    u = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
-    u.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1)
-    u.bind((host, 6811))
+def discovery(u):
     reply = frame(0x0011, ('DIAGADR10BMWMAC%sBMWVIN%s' % (car['mac'], car['vin'])).encode())
     while True:
         data, peer = u.recvfrom(4096)
@@ -142,7 +139,10 @@ def main():
     hu_dir = pathlib.Path(a.hu_dir) if a.hu_dir else None
     car.update(json.loads(pathlib.Path(a.car).read_text()))
     srv = Server((a.host, a.port), Diag)
-    threading.Thread(target=discovery, args=(a.host,), daemon=True).start()
+    u = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
+    u.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1)
+    u.bind((a.host, 6811))
+    threading.Thread(target=discovery, args=(u,), daemon=True).start()
     print('port', srv.server_address[1], flush=True)
     srv.serve_forever()
 

@@ -10,7 +10,7 @@ The updater reads one JSON request on stdin and answers JSON; its state lives in
 installed components, Wi-Fi radio, saved and visible networks, uplink, the mounted snapshot, the restart.
 D/coding-missing marks a head unit without its coding (the car stand-in removes it when unit 63 is coded).
 """
-import json, os, pathlib, subprocess, sys, time
+import json, os, pathlib, socket, subprocess, sys, time
 
 HERE = pathlib.Path(__file__).resolve().parent
 
@@ -115,7 +115,6 @@ def start(d, key, port):
         subprocess.run(['ssh-keygen', '-q', '-t', 'ed25519', '-N', '', '-f', str(host)], check=True)
     (d / 'authorized_keys').write_text(pathlib.Path(key).read_text())
     if port == 0:
-        import socket
         s = socket.socket()
         s.bind(('127.0.0.1', 0))
         port = s.getsockname()[1]
@@ -126,6 +125,12 @@ def start(d, key, port):
         'PasswordAuthentication no', 'KbdInteractiveAuthentication no', 'UsePAM no', 'StrictModes no',
         'ForceCommand %s %s shell %s' % (sys.executable, HERE / 'headunit.py', d), '']))
     p = subprocess.Popen(['/usr/sbin/sshd', '-D', '-e', '-f', str(d / 'sshd_config')], stderr=open(d / 'sshd.log', 'w'))
+    for _ in range(100):  # порт называется, когда sshd уже слушает
+        try:
+            socket.create_connection(('127.0.0.1', port), 0.1).close()
+            break
+        except OSError:
+            time.sleep(0.05)
     print('port', port, flush=True)
     try:
         p.wait()

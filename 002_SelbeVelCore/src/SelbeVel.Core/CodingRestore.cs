@@ -92,7 +92,6 @@ public static class CodingRestore
                 p => p is [0x62, var a, var b, ..] && a == hi && b == lo || p is [0x7F, 0x22, ..], 1000, 5000);
             if (r is not [0x62, _, _, ..] || !r.AsSpan(3).SequenceEqual(backup.Blocks[did])) rep.Mismatch.Add(did);
         }
-        log?.Invoke(rep.Summary);
         return rep;
     }
 
