@@ -109,6 +109,25 @@ public sealed class CarTests : IDisposable
     }
 
     [Fact]
+    public void BrokenSvkReply_IsADiagError()
+    {
+        var gw = new TcpListener(IPAddress.Loopback, 0);
+        gw.Start();
+        var answered = Task.Run(() =>
+        {
+            using var s = gw.AcceptTcpClient().GetStream();
+            s.ReadExactly(new byte[6 + 5]); // F4 63 22 F1 01
+            s.Write(Hsfz.Frame(Hsfz.Diagnostic, [0x63, 0xF4, 0x62, 0xF1, 0x01, 1, 0, 0, 5, 0x06, 0, 0]));
+        });
+        using var c = new EnetClient("127.0.0.1", ((IPEndPoint)gw.LocalEndpoint).Port);
+        c.Connect();
+        var e = Assert.Throws<DiagException>(() => Diag.ReadSvk(c, 0x63));
+        Assert.Contains("оборван", e.Message);
+        answered.Wait();
+        gw.Stop();
+    }
+
+    [Fact]
     public void CodingService_BackupRestoreCompare_ExitCodesAndResultLines()
     {
         var outFile = Path.Combine(_coding, "service.txt");

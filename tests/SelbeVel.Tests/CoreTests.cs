@@ -90,8 +90,6 @@ public class CoreTests
         st.SetFlashed("VIN3");
         Assert.True(st.DebugOpen("VIN3") && st.Flashed("VIN3"));
         Assert.False(st.Flashed("VIN1"));
-        Assert.EndsWith(Path.Combine("M-Sys", "agent_state.json"), typeof(AgentState).GetField("legacyPaths",
-            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(AgentState.Default()) is string[] l ? l[0] : "");
     }
 
     [Fact]

@@ -266,7 +266,7 @@ public class SelfCarTests
             vm.BindUnderstood = true;
             vm.NextCommand.Execute(null);
             await Stub.Until(() => vm.Step == SelfStep.Error);
-            Assert.Equal("The key was not bound", vm.ErrorTitle);
+            Assert.Equal(("The key was not bound", "The server does not know this key."), (vm.ErrorTitle, vm.ErrorText));
             Assert.True(vm.Demo);
             Assert.Null(License.Load());
         }
