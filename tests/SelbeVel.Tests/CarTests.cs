@@ -131,7 +131,8 @@ public sealed class CarTests : IDisposable
     public void CodingService_BackupRestoreCompare_ExitCodesAndResultLines()
     {
         var outFile = Path.Combine(_coding, "service.txt");
-        Assert.Equal(0, CodingService.Run(["--coding", "backup", "127.0.0.1"]));
+        Assert.Equal(0, Program.Main(["--coding", "backup", "127.0.0.1"]));
+        Assert.Contains("Сервис кодирования: копия: 4 блоков", File.ReadAllText(Log.FilePath!));
         Assert.Single(Directory.GetFiles(_coding, Vin + "_63_*.json"));
         Assert.Equal(0, CodingService.Run(["--coding", "compare", "127.0.0.1"]));
         Assert.Contains("совпадает полностью", File.ReadAllText(outFile));
@@ -154,7 +155,7 @@ public sealed class CarTests : IDisposable
     [Fact]
     public void Hwid_WritesWhatTheFingerprintIsMadeOf()
     {
-        var code = HwidService.Run();
+        var code = Program.Main(["--hwid"]);
         var text = File.ReadAllText(Path.Combine(Paths.UserDir(), "hwid.txt"));
         Assert.Contains("плата: ", text);
         if (!OperatingSystem.IsWindows()) Assert.Equal((1, true), (code, text.Contains("плата: нет")));
