@@ -142,7 +142,8 @@ public sealed class UpdateTests : IDisposable
         foreach (var f in Directory.EnumerateFiles(built, "*", SearchOption.AllDirectories))
         {
             var rel = Path.GetRelativePath(built, f);
-            if (rel.StartsWith("runtimes") && !rel.StartsWith(Path.Combine("runtimes", System.Runtime.InteropServices.RuntimeInformation.RuntimeIdentifier))) continue;
+            var rid = "linux-" + System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant();
+            if (rel.StartsWith("runtimes") && !rel.StartsWith(Path.Combine("runtimes", rid) + "/")) continue;
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(app, rel))!);
             File.Copy(f, Path.Combine(app, rel));
         }
