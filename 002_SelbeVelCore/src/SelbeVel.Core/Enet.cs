@@ -31,7 +31,7 @@ public sealed record HsfzAnswer(byte[] Data)
 /// <summary>Протокол HSFZ: 4 байта длины, 2 байта управляющего слова, затем отправитель, получатель и UDS.</summary>
 public static class Hsfz
 {
-    public const ushort Diagnostic = 0x0001, Ack = 0x0002, VehicleIdent = 0x0011;
+    public const ushort Diagnostic = 0x0001, VehicleIdent = 0x0011;
     public const byte Tester = 0xF4;
     /// <summary>Сколько ждать ответа блока по IP, секунд.</summary>
     public const double ReadIp = 2.0;

@@ -99,13 +99,10 @@ public sealed class SelfController
                 Laptop();
                 break;
             case KeyState.Blocked:
-                _vm.KeyError = Lang.T("Ключ заблокирован. Напишите в поддержку.", "The key is blocked. Please contact support.",
-                    "Der Schlüssel ist gesperrt. Bitte wenden Sie sich an den Support.");
+                _vm.KeyError = KeyBlockedText;
                 break;
             case KeyState.Offline:
-                _vm.KeyError = Lang.T("Нет связи с сервером активации. Проверьте интернет и попробуйте снова.",
-                    "No connection to the activation server. Check the internet and try again.",
-                    "Keine Verbindung zum Aktivierungsserver. Internet prüfen und erneut versuchen.");
+                _vm.KeyError = OfflineText;
                 break;
             default:
                 _vm.KeyError = Lang.T("Такого ключа нет. Проверьте, что он введён без ошибок.",
@@ -114,6 +111,13 @@ public sealed class SelfController
                 break;
         }
     }
+
+    private static string KeyBlockedText => Lang.T("Ключ заблокирован. Напишите в поддержку.", "The key is blocked. Please contact support.",
+        "Der Schlüssel ist gesperrt. Bitte wenden Sie sich an den Support.");
+
+    private static string OfflineText => Lang.T("Нет связи с сервером активации. Проверьте интернет и попробуйте снова.",
+        "No connection to the activation server. Check the internet and try again.",
+        "Keine Verbindung zum Aktivierungsserver. Internet prüfen und erneut versuchen.");
 
     /// <summary>Строка о питании ноутбука по пункту «ac» проверок.</summary>
     private void Laptop()
@@ -246,17 +250,14 @@ public sealed class SelfController
                     "Eine neuere Programmversion ist nötig: bitte neu starten, sie aktualisiert sich."));
                 break;
             case BindOutcome.Blocked:
-                Fail(title, Lang.T("Ключ заблокирован. Напишите в поддержку.", "The key is blocked. Please contact support.",
-                    "Der Schlüssel ist gesperrt. Bitte wenden Sie sich an den Support."));
+                Fail(title, KeyBlockedText);
                 break;
             case BindOutcome.BadLicense:
                 Fail(title, Lang.T("Лицензия с сервера не прошла проверку подписи.", "The licence from the server failed the signature check.",
                     "Die Lizenz vom Server hat die Signaturprüfung nicht bestanden."));
                 break;
             case BindOutcome.Offline:
-                Fail(title, Lang.T("Нет связи с сервером активации. Проверьте интернет и попробуйте снова.",
-                    "No connection to the activation server. Check the internet and try again.",
-                    "Keine Verbindung zum Aktivierungsserver. Internet prüfen und erneut versuchen."));
+                Fail(title, OfflineText);
                 break;
             default:
                 Fail(title, Lang.T("Сервер не знает этот ключ.", "The server does not know this key.", "Der Server kennt diesen Schlüssel nicht."));
