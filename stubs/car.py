@@ -6,7 +6,7 @@ written from SelbeVel's callers (Car, Diag, CodingBackup, CodingRestore, CodingS
 
 UDP 6811: answers the vehicle identification probe (HSFZ control 0x0011) with the VIN.
 TCP 6801: HSFZ diagnostic frames (tester F4): acknowledges each (0x0002), then answers UDS:
-  22 F190 VIN, 22 F101 SVK, 22 172A head-unit IP, 22 <voltage DID>, 22 3000-3FFF coding blocks
+  22 F190 VIN, 22 F101 SVK (with its fingerprint), 22 172A head-unit IP, 22 <voltage DID>, 22 3000-3FFF coding blocks
   (absent DIDs: 7F 22 31), 19 02 DTCs, 10 03 session, 27 01/02 security access with the key bundled
   with the program (data/security.key: HMAC-SHA256(key, seed) cut to the seed's length),
   2E writes (after unlocking; "response pending" first), which change the car's coding in memory
@@ -28,8 +28,13 @@ def frame(control, payload):
 
 
 def svk(ecu):
+    """SVK as a real unit sends it: header, fingerprint (long on 63, short on the others), entries."""
     rows = car['ecus'][ecu]['svk']
-    out = bytes([1, 0]) + struct.pack('>H', len(rows))
+    out = bytes([1, 0]) + struct.pack('>H', len(rows)) + bytes.fromhex('261015')  # programmed 2026-10-15 (BCD)
+    if ecu == '63':
+        out += bytes([0x81]) + bytes.fromhex('00F4') + bytes([0x12]) + bytes.fromhex('0001E240') + struct.pack('>H', 5210)
+    else:
+        out += bytes([0x01])
     for name, ident, ver in rows:
         out += bytes([CLASSES[name]]) + bytes.fromhex(ident) + bytes(int(x) for x in ver.split('_'))
     return out

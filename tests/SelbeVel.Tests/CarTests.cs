@@ -43,7 +43,7 @@ public sealed class CarTests : IDisposable
         Assert.Equal(14.2, info["voltage"]!.GetValue<double>());
         Assert.Equal("0000CE2A", info["mgu_svk"]![3]!["id"]!.GetValue<string>());
         Assert.Equal("004_012_001", info["mgu_svk"]![3]!["ver"]!.GetValue<string>());
-        Assert.NotNull(info["body_svk"]!["40"]);
+        Assert.Equal("00003B10", info["body_svk"]!["40"]![0]!["id"]!.GetValue<string>()); // короткий отпечаток; у 63 — длинный
         Assert.Equal("127.0.0.1", info["enet_ip"]!.GetValue<string>());
         Assert.NotNull(info["ssh_open"]);
         Assert.True(car.UnitAnswers(found.Ip, 0x40));

@@ -179,17 +179,20 @@ public static class Diag
         return r[3..];
     }
 
-    /// <summary>SVK: версия, флаг, число строк (2 байта), затем строки по 8 байт: класс, id (4), версия (3).</summary>
+    /// <summary>SVK: версия, флаг, число строк (2 байта); отпечаток: дата программирования (3 байта BCD ГГММДД)
+    /// и байт вида (старшая тетрада 8 — длинный, ещё 9 байт: тестер 2, тип 1, серийный номер 4, пробег 2; 0 — короткий),
+    /// то есть 4 или 13 байт; затем строки по 8 байт: класс, id (4), версия (3).</summary>
     public static List<SvkEntry> ReadSvk(EnetClient client, byte ecu)
     {
         var d = Read(client, ecu, SvkDid);
         if (d.Length < 4) throw new DiagException($"SVK блока {ecu:X2} короче заголовка");
         int n = BinaryPrimitives.ReadUInt16BigEndian(d.AsSpan(2));
-        if (d.Length < 4 + n * 8) throw new DiagException($"SVK блока {ecu:X2} оборван: {n} строк, {d.Length} байт");
+        int start = 4 + (d.Length > 7 && d[7] >> 4 == 8 ? 13 : 4);
+        if (d.Length < start + n * 8) throw new DiagException($"SVK блока {ecu:X2} оборван: {n} строк, {d.Length} байт");
         var list = new List<SvkEntry>();
         for (int i = 0; i < n; i++)
         {
-            var e = d.AsSpan(4 + i * 8, 8);
+            var e = d.AsSpan(start + i * 8, 8);
             list.Add(new SvkEntry(Classes.GetValueOrDefault(e[0], e[0].ToString("X2")),
                 Convert.ToHexString(e[1..5]), $"{e[5]:D3}_{e[6]:D3}_{e[7]:D3}"));
         }
