@@ -38,7 +38,7 @@ public class CoreTests
         Variant.Save(cat);
         Assert.Equal(3, Variant.Load().Entries.Count);
         File.Delete(Path.Combine(Paths.UserDir(), "variants.json"));
-        Assert.Equal(3, Variant.Load().Entries.Count); // каталог программы
+        Assert.Empty(Variant.Load().Entries); // каталог программы: растёт только через Learn
 
         Assert.Equal(VariantOutcome.Blocked, Variant.Decide(new VariantInput([], Body("x"), null, false), cat).Outcome);
         var nbt = Variant.Decide(new VariantInput([new("BTLD", "00001234", "")], Body("x"), null, true), cat);

@@ -1,15 +1,11 @@
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Crypto.Signers;
-using Org.BouncyCastle.Security;
 using SelbeVel.Core;
 
 namespace SelbeVel.Tests;
 
-/// <summary>Лицензия: ключ, ответы сервера, подпись. Сервер — обработчик теста, ключ подписи — свой у теста.</summary>
+/// <summary>Лицензия: ключ, ответы сервера, подпись. Сервер — обработчик теста; ключа подписи у теста нет, проверка — ключом программы.</summary>
 public class LicenseTests
 {
     private sealed class Server(Func<string, JsonObject, (int, JsonObject?)> answer) : HttpMessageHandler
@@ -22,23 +18,12 @@ public class LicenseTests
         }
     }
 
-    private static (Ed25519PrivateKeyParameters Priv, string Pub) Keys()
+    /// <summary>Лицензия с подписью не сервера: постоянный ряд байтов.</summary>
+    private static JsonObject Foreign(string vin, string product = License.Product) => new()
     {
-        var g = new Ed25519KeyPairGenerator();
-        g.Init(new Ed25519KeyGenerationParameters(new SecureRandom()));
-        var kp = g.GenerateKeyPair();
-        return ((Ed25519PrivateKeyParameters)kp.Private, Convert.ToBase64String(((Ed25519PublicKeyParameters)kp.Public).GetEncoded()));
-    }
-
-    private static JsonObject Signed(Ed25519PrivateKeyParameters priv, string vin, string product = License.Product)
-    {
-        var payload = new JsonObject { ["vin"] = vin, ["product"] = product, ["arch"] = "id7" }.ToJsonString();
-        var s = new Ed25519Signer();
-        s.Init(true, priv);
-        var b = Encoding.UTF8.GetBytes(payload);
-        s.BlockUpdate(b, 0, b.Length);
-        return new JsonObject { ["payload"] = payload, ["sig"] = Convert.ToBase64String(s.GenerateSignature()) };
-    }
+        ["payload"] = new JsonObject { ["vin"] = vin, ["product"] = product, ["arch"] = "id7" }.ToJsonString(),
+        ["sig"] = Convert.ToBase64String(Enumerable.Repeat((byte)0x5A, 64).ToArray()),
+    };
 
     [Fact]
     public void NormalizeKey_AcceptsSpacesDashesAndCase_RefusesOthers()
@@ -66,9 +51,8 @@ public class LicenseTests
     }
 
     [Fact]
-    public async Task Bind_AllOutcomes_AndSignatureAgainstVin()
+    public async Task Bind_AllOutcomes_ForeignSignatureIsABadLicense()
     {
-        var (priv, pub) = Keys();
         const string vin = "WBA5U31000FT12345";
         async Task<BindResult> Bind(int code, JsonObject? o, string v = vin) =>
             await new License("t", "http://x", new Server((path, body) =>
@@ -76,14 +60,11 @@ public class LicenseTests
                 Assert.Equal("/bind", path);
                 Assert.Equal(v, body["vin"]!.GetValue<string>());
                 return (code, o);
-            }), pub).BindAsync("RW-ABCD-EFGH-JK23", v, "G20", "MGU", "1.0", new HardwareId("b", "d"));
+            })).BindAsync("RW-ABCD-EFGH-JK23", v, "G20", "MGU", "1.0", new HardwareId("b", "d"));
 
-        var ok = await Bind(200, new JsonObject { ["license"] = Signed(priv, vin) });
-        Assert.Equal(BindOutcome.Ok, ok.Outcome);
-        Assert.Equal(vin, ok.License!.Vin);
-        Assert.Equal(BindOutcome.BadLicense, (await Bind(200, new JsonObject { ["license"] = Signed(priv, "WBA00000000000000") })).Outcome);
-        Assert.Equal(BindOutcome.BadLicense, (await Bind(200, new JsonObject { ["license"] = Signed(priv, vin, "other") })).Outcome);
-        Assert.Equal(BindOutcome.BadLicense, (await Bind(200, new JsonObject { ["license"] = Signed(Keys().Priv, vin) })).Outcome);
+        Assert.Equal(BindOutcome.BadLicense, (await Bind(200, new JsonObject { ["license"] = Foreign(vin) })).Outcome);
+        Assert.Equal(BindOutcome.BadLicense, (await Bind(200, new JsonObject { ["license"] = Foreign("WBA00000000000000") })).Outcome);
+        Assert.Equal(BindOutcome.BadLicense, (await Bind(200, new JsonObject { ["license"] = Foreign(vin, "other") })).Outcome);
         Assert.Equal(BindOutcome.Unknown, (await Bind(404, null)).Outcome);
         var other = await Bind(409, new JsonObject { ["model"] = "G30", ["vin_tail"] = "9876" });
         Assert.Equal((BindOutcome.OtherCar, "G30", "9876"), (other.Outcome, other.Model, other.VinTail));
@@ -97,8 +78,7 @@ public class LicenseTests
     [Fact]
     public void SaveLoad_RoundTrip_AndProgramKeyTrustsNoForeignSignature()
     {
-        var (priv, _) = Keys();
-        var o = Signed(priv, "WBA5U31000FT12345");
+        var o = Foreign("WBA5U31000FT12345");
         var lic = new LicenseFile(o["payload"]!.GetValue<string>(), o["sig"]!.GetValue<string>());
         var dir = Directory.CreateTempSubdirectory().FullName;
         License.Save(lic, dir);

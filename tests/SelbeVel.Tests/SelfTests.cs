@@ -1,4 +1,6 @@
 using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Avalonia;
 using Avalonia.Controls;
@@ -235,42 +237,74 @@ public class SelfTests
     }
 }
 
-/// <summary>За проверкой лицензии: тест ставит шаг «Подготовка» сам, машина — стенд.</summary>
-public class SelfCarTests
+/// <summary>За проверкой лицензии: тест ставит шаг «Подготовка» сам, машина — стенд, её вариант — в каталоге прогона.</summary>
+public sealed class SelfCarTests : IDisposable
 {
+    private readonly Stub _car = CarTests.StartCar();
+
+    public void Dispose()
+    {
+        _car.Dispose();
+        File.Delete(Path.Combine(Paths.UserDir(), "agent.json"));
+        File.Delete(Path.Combine(Paths.UserDir(), "variants.json"));
+    }
+
+    /// <summary>Каталог прогона называет стенд машины <paramref name="arch"/>; окно на шаге Bind с найденной машиной.</summary>
+    private static async Task<SelfViewModel> Found(string arch, int licensePort)
+    {
+        Variant.Save(new VariantCatalog { Entries = [new(arch, ["00002A1C"], ["00003B10"], ["5U31"])] });
+        var settings = JsonNode.Parse(File.ReadAllText(Path.Combine(Paths.UserDir(), "agent.json")))!.AsObject();
+        settings["license_url"] = $"http://127.0.0.1:{licensePort}/api/license";
+        Stub.Settings(settings);
+        var (vm, _) = SelfTests.Open();
+        vm.KeyText = "RW-ABCD-EFGH-JK23";
+        vm.Step = SelfStep.Prepare;
+        vm.IgnitionOn = vm.ChargerConnected = vm.CableConnected = true;
+        vm.NextCommand.Execute(null);
+        Assert.Equal(SelfStep.Bind, vm.Step);
+        Assert.False(vm.HasCar);
+        await Stub.Until(() => vm.HasCar);
+        return vm;
+    }
+
     [AvaloniaFact]
     public async Task Bind_FindsTheStandInCar_FillsItsSummary_LicenceServerRefusesTheBinding()
     {
         Lang.Set("en");
-        using var car = CarTests.StartCar();
         using var licence = new Stub("servers.py", "license");
-        var settings = JsonNode.Parse(File.ReadAllText(Path.Combine(Paths.UserDir(), "agent.json")))!.AsObject();
-        settings["license_url"] = $"http://127.0.0.1:{licence.Port}/api/license";
-        Stub.Settings(settings);
+        var vm = await Found("id7", licence.Port);
+        Assert.Equal(CarTests.Vin, vm.Vin);
+        Assert.Equal("BMW 5U31", vm.CarTitle);
+        Assert.Equal("Head unit MGU id7", vm.HuText);
+        Assert.Contains("id7 found in the catalog", vm.VariantDetail);
+        Assert.Contains("ENET cable", vm.Message); // маршрут здесь не 169.254.x.x
+        Assert.False(vm.CanNext);
+        vm.BindUnderstood = true;
+        vm.NextCommand.Execute(null);
+        await Stub.Until(() => vm.Step == SelfStep.Error);
+        Assert.Equal(("The key was not bound", "The server does not know this key."), (vm.ErrorTitle, vm.ErrorText));
+        Assert.True(vm.Demo);
+        Assert.Null(License.Load());
+    }
+
+    [AvaloniaFact]
+    public async Task Bind_CarOfAnotherVariantThanTheKey_RefusedBeforeTheLicenceServer()
+    {
+        Lang.Set("en");
+        var licence = new TcpListener(IPAddress.Loopback, 0);
+        licence.Start();
         try
         {
-            var (vm, w) = SelfTests.Open();
-            vm.KeyText = "RW-ABCD-EFGH-JK23";
-            vm.Step = SelfStep.Prepare;
-            vm.IgnitionOn = vm.ChargerConnected = vm.CableConnected = true;
-            vm.NextCommand.Execute(null);
-            Assert.Equal(SelfStep.Bind, vm.Step);
-            Assert.False(vm.HasCar);
-            await Stub.Until(() => vm.HasCar);
-            Assert.Equal(CarTests.Vin, vm.Vin);
-            Assert.Equal("BMW 3 (G20)", vm.CarTitle);
-            Assert.Equal("Head unit MGU id7", vm.HuText);
-            Assert.Contains("id7 found in the catalog", vm.VariantDetail);
-            Assert.Contains("ENET cable", vm.Message); // маршрут здесь не 169.254.x.x
-            Assert.False(vm.CanNext);
+            var vm = await Found("id8-bdc3", ((IPEndPoint)licence.LocalEndpoint).Port);
+            Assert.Equal("Head unit MGU id8-bdc3", vm.HuText);
             vm.BindUnderstood = true;
             vm.NextCommand.Execute(null);
             await Stub.Until(() => vm.Step == SelfStep.Error);
-            Assert.Equal(("The key was not bound", "The server does not know this key."), (vm.ErrorTitle, vm.ErrorText));
-            Assert.True(vm.Demo);
-            Assert.Null(License.Load());
+            Assert.Equal("The variant does not match the key", vm.ErrorTitle); // ключ по умолчанию — id7
+            Assert.Contains("id8-bdc3", vm.ErrorText);
+            Assert.False(licence.Pending());
         }
-        finally { File.Delete(Path.Combine(Paths.UserDir(), "agent.json")); }
+        finally { licence.Stop(); }
     }
 }
 

@@ -215,7 +215,7 @@ public sealed class SelfController
 
     private async Task BindAsync()
     {
-        var (allowed, why) = Variant.Allows(_decision!, _decision!.Arch ?? _arch, confirmed: _vm.BindUnderstood);
+        var (allowed, why) = Variant.Allows(_decision!, _arch, confirmed: _vm.BindUnderstood);
         if (!allowed)
         {
             Fail(Lang.T("Вариант не подходит к ключу", "The variant does not match the key", "Die Variante passt nicht zum Schlüssel"), why);
@@ -230,7 +230,7 @@ public sealed class SelfController
         {
             case BindOutcome.Ok:
                 License.Save(r.License!);
-                if (_decision.Outcome == VariantOutcome.Confirm) Variant.Save(Variant.Learn(Variant.Load(), _decision, _decision.Arch ?? _arch));
+                if (_decision!.Outcome == VariantOutcome.Confirm) Variant.Save(Variant.Learn(Variant.Load(), _decision, _arch));
                 _vm.Demo = false;
                 _vm.Step = SelfStep.Ready;
                 break;
