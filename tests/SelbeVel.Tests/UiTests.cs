@@ -39,6 +39,7 @@ public class UiTests
         Assert.Equal([MaterialIconKind.Check, MaterialIconKind.Close, MaterialIconKind.ExclamationThick], icons.Select(i => i.Kind));
         Assert.Equal([Palette.Ok, Palette.Bad, Palette.Warn], icons.Select(i => i.Foreground));
         Assert.NotEqual(Palette.Ok, Palette.Bad);
+        Assert.Equal(["A", "B — нет", "C"], list.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text));
     }
 
     [AvaloniaFact]

@@ -106,12 +106,13 @@ public static class Updater
             script = Path.Combine(Path.GetTempPath(), "selbevel-update.cmd");
             File.WriteAllText(script, $"""
                 @echo off
+                chcp 65001 >nul
                 echo {wait}
                 :wait
                 tasklist /fi "PID eq {pid}" | find "{pid}" >nul && (timeout /t 1 >nul & goto wait)
                 robocopy "{dir}" "{target}" /e /is /it >nul
                 {(relaunch ? $"start \"\" \"{exe}\"" : "")}
-                """, Encoding.UTF8);
+                """);
             si = new ProcessStartInfo("cmd.exe", ["/c", script]) { CreateNoWindow = true };
         }
         else

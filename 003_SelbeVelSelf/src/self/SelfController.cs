@@ -97,6 +97,16 @@ public sealed class SelfController
                 _arch = r.Arch;
                 _vm.Step = SelfStep.Prepare;
                 Laptop();
+                // зарядку могут подключить, пока шаг открыт: строка обновляется, пока шаг не сменится
+                var power = new DispatcherTimer(TimeSpan.FromSeconds(5), DispatcherPriority.Background, (_, _) => Laptop());
+                void StepChanged(object? s, System.ComponentModel.PropertyChangedEventArgs e)
+                {
+                    if (e.PropertyName != nameof(SelfViewModel.Step)) return;
+                    power.Stop();
+                    _vm.PropertyChanged -= StepChanged;
+                }
+                _vm.PropertyChanged += StepChanged;
+                power.Start();
                 break;
             case KeyState.Blocked:
                 _vm.KeyError = KeyBlockedText;
@@ -297,7 +307,7 @@ public sealed class SelfController
             });
             await StepAsync(2, async _ =>
             {
-                if (!await Task.Run(() => Car.PortOpen(hu.Host, hu.Port)))
+                if (!await Task.Run(() => Car.PortOpen(hu.Host, hu.Port, _info?["enet_ip"]?.GetValue<string>())))
                     throw new HeadUnitException(Lang.T("Головное устройство не открыло сервисный доступ.", "The head unit did not open the service access.",
                         "Die Headunit hat den Servicezugang nicht geöffnet."));
                 _state.SetDebugOpen(vin, true);
