@@ -66,11 +66,13 @@ public class ChannelTests
     {
         var (ka, kc, sa, sc) = await Handshake("12345678", "12345678");
         var ctrl = new TaskCompletionSource<JsonObject>();
-        Pipe agentIn = new(), agentOut = new();
-        var agent = new Mux(new SecureChannel(sa, ka), info =>
-            info["svc"]?.GetValue<string>() == "echo"
-                ? Task.FromResult<(Stream, GuardFeed?)>((new Duplex(agentIn.Reader.AsStream(), agentOut.Writer.AsStream()), null))
-                : throw new InvalidOperationException("нет такой службы"), firstId: 2);
+        Pipe agentIn = new(), agentOut = new(), slowIn = new(), slowOut = new(new PipeOptions(pauseWriterThreshold: 1, resumeWriterThreshold: 1));
+        var agent = new Mux(new SecureChannel(sa, ka), info => info["svc"]?.GetValue<string>() switch
+        {
+            "echo" => Task.FromResult<(Stream, GuardFeed?)>((new Duplex(agentIn.Reader.AsStream(), agentOut.Writer.AsStream()), null)),
+            "slow" => Task.FromResult<(Stream, GuardFeed?)>((new Duplex(new Pipe().Reader.AsStream(), slowOut.Writer.AsStream()), null)),
+            _ => throw new InvalidOperationException("нет такой службы"),
+        }, firstId: 2);
         var console = new Mux(new SecureChannel(sc, kc), onCtrl: m => { ctrl.TrySetResult(m); return Task.CompletedTask; });
         _ = agent.RunAsync();
         _ = console.RunAsync();
@@ -96,6 +98,14 @@ public class ChannelTests
         Assert.NotNull(console.RttMs);
         Assert.True(console.LinkGood(1000, 10));
         Assert.False(console.LinkGood(-1, 10));
+
+        // медленный поток заполнил очередь канала, канал закрылся: приём остальных идёт дальше
+        await console.OpenAsync(new JsonObject { ["svc"] = "slow" }, new Duplex(slowIn.Reader.AsStream(), new MemoryStream()));
+        _ = slowIn.Writer.WriteAsync(new byte[100 * Mux.Chunk]).AsTask();
+        await Task.Delay(1000);
+        await agent.Channels.Values.Single(c => c.Svc == "slow").CloseAsync(true);
+        refused = await Assert.ThrowsAsync<OpenRefusedException>(() => console.OpenAsync(new JsonObject { ["svc"] = "nope" }, new MemoryStream(), TimeSpan.FromSeconds(5)));
+        Assert.Contains("нет такой службы", refused.Message);
 
         await ch.CloseAsync(true);
         Assert.True(ch.Closed);

@@ -69,8 +69,7 @@ public sealed class Mux
 
     public async Task<MuxChannel> OpenAsync(JsonObject info, Stream local, TimeSpan? timeout = null)
     {
-        uint id = _nextId;
-        _nextId += 2;
+        uint id = Interlocked.Add(ref _nextId, 2) - 2;
         var ch = new MuxChannel(this, id, info);
         Channels[id] = ch;
         await SendAsync(TOpen, id, Encoding.UTF8.GetBytes(info.ToJsonString()));
@@ -142,7 +141,7 @@ public sealed class Mux
                     {
                         case TData:
                             if (Channels.TryGetValue(cid, out var data) && !data.Closed)
-                                await data.Queue.Writer.WriteAsync(body);
+                                try { await data.Queue.Writer.WriteAsync(body); } catch (ChannelClosedException) { }
                             break;
                         case TPing:
                             await SendAsync(TPong, 0, body);
@@ -175,7 +174,7 @@ public sealed class Mux
                             break;
                         case TClose:
                             if (Channels.TryGetValue(cid, out var closing))
-                                await closing.Queue.Writer.WriteAsync(null);
+                                try { await closing.Queue.Writer.WriteAsync(null); } catch (ChannelClosedException) { }
                             break;
                     }
                 }
@@ -287,6 +286,7 @@ public sealed class MuxChannel
         }
         try { _local?.Dispose(); } catch { }
         _cts.Cancel();
+        Queue.Writer.TryComplete();
         FailOpen("closed");
         _mux.Changed();
     }
