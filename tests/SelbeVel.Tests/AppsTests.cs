@@ -75,6 +75,11 @@ public sealed class AppsTests : IDisposable
         Assert.True(File.Exists(Path.Combine(repo, "mgu-repo", "mgu-store", "catalog.json")));
         Assert.Equal(repo, (await apps.StateAsync())["mounted"]!.GetValue<string>());
         await Assert.ThrowsAsync<HeadUnitException>(() => _hu.Unit.MountSnapshotAsync(Path.Combine(_hu.Dir, "none")));
+
+        // команда на ГУ не удалась, пока архив ещё пишется: причина — из её stderr
+        File.WriteAllBytes(Path.Combine(apps.SnapshotDir, "big.bin"), new byte[16 << 20]);
+        var e = await Assert.ThrowsAsync<HeadUnitException>(() => _hu.Unit.PushSnapshotAsync(apps.SnapshotDir, Path.Combine(repo, "mgu-repo", "mgu-store", "catalog.json", "x"), _ => { }));
+        Assert.Contains("mkdir", e.Message);
     }
 
     [Fact]

@@ -61,10 +61,12 @@ public sealed class HeadUnit(string host, int port = 22)
         var stdout = p.StandardOutput.ReadToEndAsync();
         var stderr = p.StandardError.ReadToEndAsync();
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutS));
+        IOException? broken = null;
         try
         {
-            await input(p.StandardInput.BaseStream);
-            p.StandardInput.Close();
+            try { await input(p.StandardInput.BaseStream).WaitAsync(cts.Token); }
+            catch (IOException e) { broken = e; } // вход оборван: причину скажут код выхода и stderr
+            try { p.StandardInput.Close(); } catch (IOException) { }
             await p.WaitForExitAsync(cts.Token);
         }
         catch (OperationCanceledException)
@@ -74,6 +76,7 @@ public sealed class HeadUnit(string host, int port = 22)
         }
         if (p.ExitCode != 0)
             throw new HeadUnitException($"команда на ГУ не удалась (код {p.ExitCode}): {(await stderr).Trim()}");
+        if (broken != null) throw new HeadUnitException("ввод команды на ГУ оборван: " + broken.Message);
         return await stdout;
     }
 
