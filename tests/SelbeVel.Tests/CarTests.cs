@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text.Json.Nodes;
 using SelbeVel.Core;
 using SelbeVel.Self;
@@ -166,6 +167,8 @@ public sealed class CarTests : IDisposable
     {
         _car.Dispose(); // порт опознания — один на машину
         using var r = new DiscoveryResponder("127.0.0.2");
+        var tx = (Socket)typeof(DiscoveryResponder).GetField("_tx", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(r)!;
+        Assert.Equal(1, tx.Ttl); // ответ не уходит дальше своего сегмента
         using var u = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { ReceiveTimeout = 700 };
         u.Bind(new IPEndPoint(IPAddress.Loopback, 0));
         var to = new IPEndPoint(IPAddress.Loopback, DiscoveryResponder.Port); // как рассылка: не на адрес шлюза

@@ -25,9 +25,12 @@ public sealed partial class DiscoveryResponder : IDisposable
         try
         {
             // TTL 1: the reply never hops onto another segment.
-            _tx.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, 1);
+            _tx.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.IpTimeToLive, 1);
+            // Both sockets bind port 6811: they share the address.
+            _tx.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             _tx.Bind(new IPEndPoint(IPAddress.Parse(gatewayIp), Port));
-            _rx.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, 1);
+            _rx.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.IpTimeToLive, 1);
+            _rx.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             _rx.EnableBroadcast = true;
             _rx.Bind(new IPEndPoint(IPAddress.Any, Port));
             _rx.ReceiveTimeout = 500;
