@@ -102,6 +102,7 @@ public class CoreTests
         Assert.Equal(["admin", "reboot", "ac", "route", "voltage"], checks.Select(c => c.Id));
         Assert.Null(checks[1].Ok);
         Assert.False(checks[2].Ok); // на зарядке, но заряд ниже порога
+        Assert.Contains("50%", checks[2].Text);
         Assert.True(checks[3].Ok);
         Assert.Equal(CheckStatus.Bad, checks[4].Status);
         Assert.Equal(CheckStatus.Warn, checks[1].Status);

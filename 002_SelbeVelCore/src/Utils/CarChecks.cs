@@ -44,7 +44,7 @@ public static class CarChecks
             checks.Add(new("ac", "Ноутбук на зарядке", pw.Ac == true && !lowBattery,
                 pw.Ac != true
                     ? "Подключи зарядку ноутбука" + (pw.Percent is int pct ? $" (заряд {pct}%)" : "")
-                    : ""));
+                    : lowBattery ? $"Дай ноутбуку зарядиться до {cfg.LaptopMinBattery}% (заряд {pw.Percent}%)" : ""));
         }
 
         if (info != null)
