@@ -87,9 +87,9 @@ public sealed class Car : ICarAccess
     private static JsonArray SvkJson(List<SvkEntry> svk) =>
         new(svk.Select(r => (JsonNode)new JsonObject
         {
-            ["type"] = r.Name,
-            ["id"] = r.VersionHex,
-            ["ver"] = r.TripText,
+            ["type"] = r.Type,
+            ["id"] = r.Id,
+            ["ver"] = r.Version,
         }).ToArray());
 
     /// <summary>
@@ -195,7 +195,7 @@ public sealed class Car : ICarAccess
             try
             {
                 var cmd = Convert.FromHexString("22" + new string(d.Did.Where(c => !ws(c)).ToArray()));
-                var answer = Hsfz.MatchResponse(client.Request((byte)d.Addr, cmd, Hsfz.ReadIp), (byte)d.Addr, (byte)0xF4);
+                var answer = Hsfz.MatchResponse(client.Request((byte)d.Addr, cmd, Hsfz.AnswerTimeoutS), (byte)d.Addr, (byte)0xF4);
                 if (answer == null || answer.Negative || answer.Data.Length < 3 + d.NBytes) continue;
                 ulong raw = 0;
                 for (int i = 0; i < d.NBytes; i++) raw = (raw << 8) | answer.Data[3 + i];

@@ -57,7 +57,7 @@ public static class CodingRestore
         if (!string.Equals(backup.Vin, vin, StringComparison.OrdinalIgnoreCase))
             throw new CodingRestoreException($"копия снята с другой машины ({backup.Vin}, а подключена {vin})");
         var had = Cafd(backup.Svk?.OfType<System.Text.Json.Nodes.JsonObject>().Select(r => (r["type"]?.GetValue<string>(), r["id"]?.GetValue<string>())));
-        var now = Cafd(svk.Select(r => ((string?)r.Name, (string?)r.VersionHex)));
+        var now = Cafd(svk.Select(r => (r.Type, r.Id)));
         if (had.Count > 0 && !had.SetEquals(now))
             throw new CodingRestoreException($"CAFD копии ({string.Join(", ", had)}) не совпадает с блоком ({string.Join(", ", now)})");
 

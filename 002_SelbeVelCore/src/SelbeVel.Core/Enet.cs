@@ -17,7 +17,7 @@ public sealed class DiagException : Exception
 }
 
 /// <summary>Строка SVK: класс процесса (HWEL, BTLD, CAFD…), идентификатор 8 hex-знаков и версия 001_002_003.</summary>
-public sealed record SvkEntry(string Name, string VersionHex, string TripText);
+public sealed record SvkEntry(string Type, string Id, string Version);
 
 /// <summary>Кадр HSFZ: управляющее слово, отправитель, получатель, байты UDS.</summary>
 public sealed record HsfzFrame(ushort Control, byte Source, byte Target, byte[] Data);
@@ -34,7 +34,7 @@ public static class Hsfz
     public const ushort Diagnostic = 0x0001, VehicleIdent = 0x0011;
     public const byte Tester = 0xF4;
     /// <summary>Сколько ждать ответа блока по IP, секунд.</summary>
-    public const double ReadIp = 2.0;
+    public const double AnswerTimeoutS = 2.0;
 
     public static byte[] Frame(ushort control, byte[] payload)
     {
@@ -201,11 +201,11 @@ public static class Diag
 
     /// <summary>Головное устройство MGU: загрузчик BTLD MGU.</summary>
     public static bool IsSupportedMgu(IReadOnlyList<SvkEntry> svk) =>
-        svk.Any(r => r.Name == "BTLD" && r.VersionHex == Variant.BtldMgu);
+        svk.Any(r => r.Type == "BTLD" && r.Id == Variant.BtldMgu);
 
     /// <summary>На адресе 63 до MGU стояли NBT и NBT EVO: ГУ с другим загрузчиком — из них.</summary>
     public static bool IsNbt(IReadOnlyList<SvkEntry> svk) =>
-        svk.Any(r => r.Name == "BTLD") && !IsSupportedMgu(svk);
+        svk.Any(r => r.Type == "BTLD") && !IsSupportedMgu(svk);
 
     /// <summary>Адреса IP головного устройства (по 4 байта), без пустых.</summary>
     public static List<string> ReadMguIp(EnetClient client, byte ecu)

@@ -38,7 +38,7 @@ public static class Variant
     }
 
     static List<string> Ids(IReadOnlyList<SvkEntry> svk, string kind) =>
-        (svk ?? Array.Empty<SvkEntry>()).Where(r => r.Name == kind).Select(r => r.VersionHex).Distinct().Order(StringComparer.Ordinal).ToList();
+        (svk ?? Array.Empty<SvkEntry>()).Where(r => r.Type == kind).Select(r => r.Id).Distinct().Order(StringComparer.Ordinal).ToList();
 
     /// <summary>Идентификаторы, из которых определяется вариант.
     /// `version-unit.txt` и адреса памяти не используются: это фабричное состояние, не вариант.</summary>

@@ -31,7 +31,7 @@ public static class CodingService
         {
             var car = new Car(6801);
             var (vin, svk, svkJson) = Identify(host);
-            Out("VIN " + vin + "; ГУ: " + string.Join(" ", svk.Where(r => r.Name is "HWEL" or "BTLD" or "CAFD").Select(r => r.Name + "_" + r.VersionHex)));
+            Out("VIN " + vin + "; ГУ: " + string.Join(" ", svk.Where(r => r.Type is "HWEL" or "BTLD" or "CAFD").Select(r => r.Type + "_" + r.Id)));
 
             switch (act)
             {
@@ -51,7 +51,7 @@ public static class CodingService
                         // Перепрошивка уже идёт; чтение свежего состояния во время неё может отдать нулевые id и ввести сверку в заблуждение.
                         System.Threading.Thread.Sleep(3000);
                         var (_, svk2, svkJson2) = Identify(host);
-                        Out("ГУ после записи: " + string.Join(" ", svk2.Where(x => x.Name == "CAFD").Select(x => $"{x.Name}_{x.VersionHex} {x.TripText}")));
+                        Out("ГУ после записи: " + string.Join(" ", svk2.Where(x => x.Type == "CAFD").Select(x => $"{x.Type}_{x.Id} {x.Version}")));
                         var same = Compare(car, host, vin, svkJson2, chosen, Out);
                         return same && rep.Verified ? 0 : 2;
                     }
@@ -104,9 +104,9 @@ public static class CodingService
         // В формате, который ждёт ReadCoding: массив объектов с полями type/id/ver.
         var json = new JsonArray(svk.Select(r => (JsonNode)new JsonObject
         {
-            ["type"] = r.Name,
-            ["id"] = r.VersionHex,
-            ["ver"] = r.TripText
+            ["type"] = r.Type,
+            ["id"] = r.Id,
+            ["ver"] = r.Version
         }).ToArray());
         return (vin, svk, json);
     }
