@@ -39,8 +39,8 @@ public sealed class CheckIconConverter : IValueConverter
 {
     public static readonly CheckIconConverter Instance = new();
     public object Convert(object? value, Type t, object? p, CultureInfo c) =>
-        value is CheckStatus s && s == CheckStatus.Ok ? MaterialIconKind.Check
-        : value is CheckStatus b && b == CheckStatus.Bad ? MaterialIconKind.Close
+        value is CheckStatus.Ok ? MaterialIconKind.Check
+        : value is CheckStatus.Bad ? MaterialIconKind.Close
         : MaterialIconKind.ExclamationThick;
     public object ConvertBack(object? value, Type t, object? p, CultureInfo c) => throw new NotSupportedException();
 }
@@ -49,8 +49,8 @@ public sealed class CheckBrushConverter : IValueConverter
 {
     public static readonly CheckBrushConverter Instance = new();
     public object Convert(object? value, Type t, object? p, CultureInfo c) =>
-        value is CheckStatus s && s == CheckStatus.Ok ? Palette.Ok
-        : value is CheckStatus b && b == CheckStatus.Bad ? Palette.Bad
+        value is CheckStatus.Ok ? Palette.Ok
+        : value is CheckStatus.Bad ? Palette.Bad
         : Palette.Warn;
     public object ConvertBack(object? value, Type t, object? p, CultureInfo c) => throw new NotSupportedException();
 }
@@ -59,6 +59,6 @@ public sealed class CheckTextBrushConverter : IValueConverter
 {
     public static readonly CheckTextBrushConverter Instance = new();
     public object Convert(object? value, Type t, object? p, CultureInfo c) =>
-        value is CheckStatus s && s == CheckStatus.Ok ? Palette.Text : Palette.Muted;
+        value is CheckStatus.Ok ? Palette.Text : Palette.Muted;
     public object ConvertBack(object? value, Type t, object? p, CultureInfo c) => throw new NotSupportedException();
 }

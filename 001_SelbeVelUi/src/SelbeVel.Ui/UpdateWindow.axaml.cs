@@ -56,7 +56,7 @@ public partial class UpdateWindow : Window
             return;
         }
 
-        string name = entry.Version.Length > 0 ? entry.Version : "";
+        string name = entry.Version;
         Log.Write($"Обновление: найдена версия {name}, устанавливаю");
         string wait = Lang.T(
             $"Найдена новая версия {name}. Устанавливается обновление, пожалуйста подождите",

@@ -21,7 +21,7 @@ public sealed class AgentState
     {
         try
         {
-            return (JsonNode.Parse(File.ReadAllText(p))as JsonObject) ?? new JsonObject();
+            return JsonNode.Parse(File.ReadAllText(p)) as JsonObject ?? new JsonObject();
         }
         catch (Exception e) when (e is IOException || e is JsonException || e is UnauthorizedAccessException)
         {
@@ -40,11 +40,11 @@ public sealed class AgentState
     private static SortedSet<string> List(JsonObject data, string key)
     {
         var cur = new SortedSet<string>(StringComparer.Ordinal);
-        if (((data[key])as JsonArray) is var a1 && a1 != null)
+        if (data[key] is JsonArray a1)
         {
             foreach (var it in a1)
             {
-                if (((it)as JsonValue) is var jv && jv != null && jv.TryGetValue<string>(out var s))
+                if (it is JsonValue jv && jv.TryGetValue<string>(out var s))
                 {
                     cur.Add(s);
                 }

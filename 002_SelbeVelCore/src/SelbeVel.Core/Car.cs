@@ -34,7 +34,7 @@ public sealed class Car : ICarAccess
         // Рассылка на все широковещательные адреса.
         foreach (var b in bcasts)
         {
-            try { sock.SendTo(EnetDiscovery.Probe, new IPEndPoint(IPAddress.Parse(b), 6811)); }
+            try { sock.SendTo(EnetDiscovery.Probe, new IPEndPoint(IPAddress.Parse(b), DiscoveryResponder.Port)); }
             catch (SocketException) { }
         }
 
@@ -72,7 +72,7 @@ public sealed class Car : ICarAccess
         {
             using var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             s.ReceiveTimeout = (int)(timeoutS * 1000);
-            s.SendTo(EnetDiscovery.Probe, new IPEndPoint(IPAddress.Parse(ip), 6811));
+            s.SendTo(EnetDiscovery.Probe, new IPEndPoint(IPAddress.Parse(ip), DiscoveryResponder.Port));
             var buf = new byte[4096];
             EndPoint from = new IPEndPoint(IPAddress.Any, 0);
             int n = s.ReceiveFrom(buf, ref from);
@@ -189,13 +189,12 @@ public sealed class Car : ICarAccess
     /// </summary>
     public static double? ReadVoltage(EnetClient client, IReadOnlyList<VoltageDid> dids)
     {
-        static bool ws(char c) => char.IsWhiteSpace(c);
         foreach (var d in dids)
         {
             try
             {
-                var cmd = Convert.FromHexString("22" + new string(d.Did.Where(c => !ws(c)).ToArray()));
-                var answer = Hsfz.MatchResponse(client.Request((byte)d.Addr, cmd, Hsfz.AnswerTimeoutS), (byte)d.Addr, (byte)0xF4);
+                var cmd = Convert.FromHexString("22" + new string(d.Did.Where(c => !char.IsWhiteSpace(c)).ToArray()));
+                var answer = Hsfz.MatchResponse(client.Request((byte)d.Addr, cmd, Hsfz.AnswerTimeoutS), (byte)d.Addr, Hsfz.Tester);
                 if (answer == null || answer.Negative || answer.Data.Length < 3 + d.NBytes) continue;
                 ulong raw = 0;
                 for (int i = 0; i < d.NBytes; i++) raw = (raw << 8) | answer.Data[3 + i];

@@ -18,7 +18,7 @@ public sealed record CheckItem(
     public const string SkippedText = "проверка отключена (не рекомендуется)";
 
     /// <summary>Marker of a skipped item shown to the user.</summary>
-    public static string SkippedLabel { get; set; } = "проверка отключена (не рекомендуется)";
+    public static string SkippedLabel { get; set; } = SkippedText;
 
     /// <summary>Строка для показа: отключённая проверка — с пометкой, непройденная — с причиной.</summary>
     public string Display => Skipped

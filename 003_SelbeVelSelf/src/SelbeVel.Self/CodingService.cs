@@ -49,7 +49,7 @@ public static class CodingService
                         var rep = car.RestoreCoding(host, chosen, vin, s => Out("  " + s));
                         Out("итог: " + rep.Summary);
                         // Перепрошивка уже идёт; чтение свежего состояния во время неё может отдать нулевые id и ввести сверку в заблуждение.
-                        System.Threading.Thread.Sleep(3000);
+                        Thread.Sleep(3000);
                         var (_, svk2, svkJson2) = Identify(host);
                         Out("ГУ после записи: " + string.Join(" ", svk2.Where(x => x.Type == "CAFD").Select(x => $"{x.Type}_{x.Id} {x.Version}")));
                         var same = Compare(car, host, vin, svkJson2, chosen, Out);
@@ -87,7 +87,7 @@ public static class CodingService
     }
 
     /// <summary>Читает VIN и таблицу блоков. Возвращает VIN, таблицу и её же в формате, который ждёт ReadCoding.</summary>
-    private static (string vin, System.Collections.Generic.List<SvkEntry> svk, JsonArray svkJson) Identify(string host)
+    private static (string vin, List<SvkEntry> svk, JsonArray svkJson) Identify(string host)
     {
         using var c = new EnetClient(host, 6801); c.Connect();
         string vin = "";

@@ -32,8 +32,7 @@ public sealed partial class SelfViewModel : ObservableObject
     {
         get
         {
-            SelfStep step = Step;
-            return (int)step >= (int)SelfStep.Terms && (int)step <= (int)SelfStep.Install;
+            return Step >= SelfStep.Terms && Step <= SelfStep.Install;
         }
     }
 
@@ -60,7 +59,7 @@ public sealed partial class SelfViewModel : ObservableObject
         }
     }
 
-    public bool ShowNav { get { return (int)Step <= (int)SelfStep.Ready; } }
+    public bool ShowNav { get { return Step <= SelfStep.Ready; } }
     public bool CanBack { get { return Step == SelfStep.Terms || Step == SelfStep.Key || Step == SelfStep.Prepare; } }
     public bool ShowFinish { get { return Step == SelfStep.Wifi || Step == SelfStep.Error; } }
 
