@@ -6,6 +6,6 @@ public partial class ErrorView : UserControl
 {
     public ErrorView()
     {
-        InitializeComponent(true);
+        InitializeComponent();
     }
 }
