@@ -25,8 +25,8 @@ public sealed class RestoreReport
             string s = $"записано {Written.Count} блоков";
             if (NotWritable.Count > 0) s += $", не записываются {NotWritable.Count} " +
                                             $"({string.Join(" ", NotWritable.Select(d => d.ToString("X4")))})";
-            if (!Verified) s += $", не совпало {Mismatch.Count} ({string.Join(" ", Mismatch.Select(d => d.ToString("X4")))})";
-            else s += ", прочитано обратно — совпадает";
+            if (Mismatch.Count > 0) s += $", не совпало {Mismatch.Count} ({string.Join(" ", Mismatch.Select(d => d.ToString("X4")))})";
+            else if (Written.Count > 0) s += ", прочитано обратно — совпадает";
             return s;
         }
     }
