@@ -58,7 +58,8 @@ public sealed class AgentState
 
     private void Update(string p, string key, string vin, bool add)
     {
-        var data = LoadFile(p);
+        // нечитаемый или испорченный файл не затираем пустым состоянием
+        var data = File.Exists(p) ? JsonNode.Parse(File.ReadAllText(p))?.AsObject() ?? new JsonObject() : new JsonObject();
         var cur = List(data, key);
         if (add)
         {
