@@ -18,8 +18,8 @@ public static class WinUtil
         try
         {
             using var lm = Registry.LocalMachine;
-            if (lm.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending") != null) return true;
-            if (lm.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired") != null) return true;
+            using (var k = lm.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending")) if (k != null) return true;
+            using (var k = lm.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired")) if (k != null) return true;
             using var sm = lm.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Session Manager");
             return sm?.GetValue("PendingFileRenameOperations") is string[] { Length: > 0 };
         }
